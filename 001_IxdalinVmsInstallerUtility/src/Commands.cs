@@ -185,7 +185,7 @@ internal sealed partial class Commands
             certificateDescriptor.CreateOrRotateCertificate(
                 Context,
                 new CertificateVerificationOptions() { VerificationTime = VerificationTime },
-                forceRotation: false))
+                trustCreation: false))
             .OrElseDefaultRef();
     }
 
@@ -204,7 +204,7 @@ internal sealed partial class Commands
             rootCertificate,
             Array.Empty<string>(),
             new CertificateVerificationOptions() { VerificationTime = VerificationTime },
-            forceRotation: false))
+            overwrite: false))
             .OrElseDefaultRef() is not { } serverMachineServerCertificate)
         {
             return null;
@@ -246,7 +246,7 @@ internal sealed partial class Commands
 
         // Matches every certificate with the descriptor's identifier except the one with the
         // thumbprint being kept, so exactly one certificate per identifier remains.
-        bool IsObsolete(CertificateId id, X509Certificate2 certificate) => CertificatePredicates.And(
+        Func<X509Certificate2, bool> IsObsolete(CertificateId id, X509Certificate2 certificate) => CertificatePredicates.And(
             CertificatePredicates.MatchesCertificateId(id),
             CertificatePredicates.Not(CertificatePredicates.HasThumbprint(certificate.Thumbprint)));
 

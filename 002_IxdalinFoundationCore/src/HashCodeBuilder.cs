@@ -33,7 +33,7 @@ namespace Ixdalin.Foundation.Core
             _multiplier = multiplier;
         }
 
-        public HashCodeBuilder AddHashCodes(IEnumerable<int> hashCodes)
+        public HashCodeBuilder AddHashCodes(params IEnumerable<int> hashCodes)
         {
             return new HashCodeBuilder(hashCodes.ThrowIfNull(nameof(hashCodes))
                 .Aggregate(_hash, CombineHashCodes), _multiplier);

@@ -141,7 +141,7 @@ public readonly struct CertificateId: IEquatable<CertificateId>, IComparable, IC
         return New(
             certificate.SubjectName,
             certificate.IssuerName,
-            CertificateHelper.GetSerialNumber(certificate, strictCheck: true),
+            CertificateHelper.GetSerialNumber(certificate, removeTrailingZeroByte: true),
             certificate.Thumbprint
         );
     }

@@ -32,12 +32,14 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
             var certificateToKeep = c;
             Arguments.ThrowIfNull(certificateToKeep, nameof(certificateToKeep));
 
-            // Identity of the certificate to keep; clearing serial number and thumbprint below
-            // makes the match ignore them, so renewed copies with the same remaining identity
+            // Identity of the certificate to keep; clearing serial number and thumbprint in the
+            // copy makes the match ignore them, so renewed copies with the same remaining identity
             // still match.
-            var certificateIdentification = CertificateId.FromCertificate(certificateToKeep);
-            certificateIdentification.SerialNumber = null;
-            certificateIdentification.Thumbprint = null;
+            var certificateIdentification = CertificateId.FromCertificate(certificateToKeep) with
+            {
+                SerialNumber = null,
+                Thumbprint = null
+            };
 
             // Obsolete means same identity but a different thumbprint, so the kept certificate
             // itself is never selected.

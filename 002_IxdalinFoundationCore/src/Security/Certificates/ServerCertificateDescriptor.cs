@@ -11,27 +11,27 @@ public record ServerCertificateDescriptor : CertificateDescriptor
 {
     /// <inheritdoc cref="CertificateDescriptor(CertificateInfo, TimeSpan?, IEnumerable{StoreInfo}, IEnumerable{StoreInfo}, CryptoKeyInfo?)"/>
     public ServerCertificateDescriptor(
-        CertificateInfo certificateInfo,
-        TimeSpan? validityDurationMaximum,
-        bool? hasSubjectAlternativeNames,
-        IEnumerable<StoreInfo> serverCertificateStoreInfos,
-        IEnumerable<StoreInfo> trustedServerCertificateStoreInfos,
-        CryptoKeyInfo? keyInfo = default)
+        CertificateInfo CertificateInfo,
+        TimeSpan? CertificateValidityDurationMaximum,
+        bool? UseCspForSignedCertificates,
+        IEnumerable<StoreInfo> CertificateValidityExtraStores,
+        IEnumerable<StoreInfo> AdditionalAllowedStoresForPrivateKeyAccess,
+        CryptoKeyInfo? CryptoKeyInfo = default)
         : base(
-            certificateInfo,
-            validityDurationMaximum,
-            serverCertificateStoreInfos,
-            trustedServerCertificateStoreInfos,
-            keyInfo)
+            CertificateInfo,
+            CertificateValidityDurationMaximum,
+            CertificateValidityExtraStores,
+            AdditionalAllowedStoresForPrivateKeyAccess,
+            CryptoKeyInfo)
     {
         // Only a null subject name is rejected here, although the message also mentions
         // whitespace.
-        certificateInfo.ThrowIf(
+        CertificateInfo.ThrowIf(
             value => value.Id.SubjectName == null,
-            nameof(certificateInfo),
+            nameof(CertificateInfo),
             "Subject name cannot be null or whitespace.");
         
-        HasSubjectAlternativeNames = hasSubjectAlternativeNames;
+        HasSubjectAlternativeNames = UseCspForSignedCertificates;
     }
 
     /// <summary>
