@@ -111,7 +111,7 @@ public static class CertificateHelper
 		string[] ParseSansString(string sansString)
 		{
 			var sanParts = sansString.Split([','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-				.Select(x => x.Split(['='], StringSplitOptions.TrimEntries).Skip(1).Take(1).First());
+				.Select(x => x[(x.IndexOfAny(['=', ':']) + 1)..].Trim());
 
 			return sanParts.Select(NormalizeIpAddress).ToArray();
 		}
@@ -124,8 +124,9 @@ public static class CertificateHelper
 
 		_ = Arguments.ThrowIfNull(certificate);
 
-		// The formatted text of the SAN extension depends on the platform's formatter, so the
-		// comma and '=' parsing below relies on that format.
+		// The formatted text of the SAN extension depends on the platform's formatter: Windows
+		// writes "DNS Name=host", other platforms "DNS:host". Each entry's value is what follows
+		// its first '=' or ':', so an IPv6 address keeps its own colons.
 		var sansString = GetSansAsnEncodedString(certificate);
 
 		// A certificate without a SAN extension yields an empty array rather than null.

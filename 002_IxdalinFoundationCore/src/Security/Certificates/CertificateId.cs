@@ -283,13 +283,14 @@ public readonly struct CertificateId: IEquatable<CertificateId>, IComparable, IC
     {
         // null fields mean do not compare
         if (SubjectName == null ||
-            CertificateHelper.MatchDistinguishedName(SubjectName, certificateId.SubjectName))
+            CertificateHelper.MatchDistinguishedName(certificateId.SubjectName, SubjectName))
         {
             // Each part is checked only when this instance sets it, so a null part here matches
-            // anything. The check is one-sided: a.MatchesCertificateId(b) can be true while
+            // anything. This instance's names are the base templates that the other's names must
+            // contain. The check is one-sided: a.MatchesCertificateId(b) can be true while
             // b.MatchesCertificateId(a) is false.
             if (IssuerName == null ||
-                CertificateHelper.MatchDistinguishedName(IssuerName, certificateId.IssuerName))
+                CertificateHelper.MatchDistinguishedName(certificateId.IssuerName, IssuerName))
             {
                 // When this instance sets a serial, the other must set one too. The comparison
                 // uses the stored list's Equals, and the validators store a ValueArray whenever a

@@ -22,7 +22,6 @@ public readonly record struct CertificateVerificationOptions
     private readonly IReadOnlyList<string>? _expectedSubjectAlternativeNames;
     private readonly IReadOnlyList<string>? _containsSubjectAlternativeNames;
     private readonly Action<X509ChainPolicy>? _configureChainPolicy;
-    private readonly bool _verifySubjectAlternativeNames;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="CertificateVerificationOptions"/> class with
@@ -113,9 +112,10 @@ public readonly record struct CertificateVerificationOptions
     }
 
     /// <summary>
-    /// Gets a value indicating whether subject alternative names is to be verified.
+    /// Gets a value indicating whether subject alternative names is to be verified, which is so
+    /// whenever either list of names is set.
     /// </summary>
-    public bool VerifySubjectAlternativeNames => _verifySubjectAlternativeNames;
+    public bool VerifySubjectAlternativeNames => _expectedSubjectAlternativeNames != null || _containsSubjectAlternativeNames != null;
 
     /// <summary>
     /// Returns a new <see cref="string"/> that represents the current instance.
