@@ -15,7 +15,7 @@ public readonly record struct CertificateVerificationOptions
     public static readonly CertificateVerificationOptions Empty = new();
 
     /// <summary>
-    /// default(CertificateVerificationOptions) leaves every field null or false, the same state as
+    /// default(CertificateVerificationOptions) leaves every field null, the same state as
     /// Empty and the parameterless constructor, so all three compare equal.
     /// </summary>
     private readonly DateTime? _verificationTime;
