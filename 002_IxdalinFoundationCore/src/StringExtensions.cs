@@ -45,14 +45,22 @@ public static class StringExtensions
 
     /// <summary>
     /// The splitter reads str through the captured index, one character per call, until it returns
-    /// null at the end.
+    /// null at the end. Each enumeration starts a splitter of its own at the first character.
     /// </summary>
     public static IEnumerable<string> Split(this string? str, string[] separators, StringSplitOptions splitOptions)
     {
         Arguments.ThrowIfNull(str);
         Arguments.ThrowIfNullOrContainsNull(separators);
-        var index = 0;
-        return new StringSplitter(() => index < str.Length ? str[index++] : null, separators, splitOptions).SplitStrings();
+        return SplitFromStart(str);
+
+        IEnumerable<string> SplitFromStart(string value)
+        {
+            var index = 0;
+            foreach (var piece in new StringSplitter(() => index < value.Length ? value[index++] : null, separators, splitOptions).SplitStrings())
+            {
+                yield return piece;
+            }
+        }
     }
 
     /// <summary>

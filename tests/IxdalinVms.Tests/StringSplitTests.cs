@@ -14,6 +14,7 @@ public class StringSplitTests
     {
         var pieces = "one \"two three\" four\\ five".Split([' '], SplitOptions.InterpretQuotes | Converted | SplitOptions.RemoveEmptyEntries);
 
+        Assert.Equal(3, pieces.Count());
         Assert.Equal(["one", "two three", "four five"], pieces);
     }
 
