@@ -15,8 +15,10 @@ public class FoundationTests
     {
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         using var custom = new X509Store("Custom", StoreLocation.CurrentUser);
+        using var authority = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
 
         Assert.Equal(new StoreInfo(StoreLocation.CurrentUser, StoreName.My), StoreInfo.FromStore(store));
+        Assert.Equal(new StoreInfo(StoreLocation.CurrentUser, StoreName.CertificateAuthority), StoreInfo.FromStore(authority));
         Assert.Throws<InvalidOperationException>(() => StoreInfo.FromStore(custom));
         Assert.Equal(
             [new(StoreLocation.CurrentUser, StoreName.My), new(StoreLocation.CurrentUser, StoreName.Root), new StoreInfo(StoreLocation.LocalMachine, StoreName.My)],

@@ -28,8 +28,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates {
 			StoreLocation loc = store.Location;
 			StoreName name;
 			// Names must match a StoreName member exactly, so a custom store name such as one
-			// given by string throws instead of producing a value.
-			if (!Enum.TryParse(store.Name, out name)) {
+			// given by string throws instead of producing a value. The one member whose store has
+			// another name is CertificateAuthority, whose store is named "CA".
+			if (store.Name == "CA") {
+				name = StoreName.CertificateAuthority;
+			} else if (!Enum.TryParse(store.Name, out name)) {
 				throw new InvalidOperationException($"Unsupported store name '{store.Name}'");
 			}
 			return new StoreInfo(loc, name);
