@@ -446,7 +446,7 @@ public record ServerCertificateDescriptor : CertificateDescriptor
             issuerCertificateDescriptor,
             issuerCertificate,
             additionalSubjectAlternativeNamesNormalized,
-            true);
+            overwrite);
         if (!createCertificateResult.IsOk)
         {
             return createCertificateResult.Failure;
