@@ -195,29 +195,15 @@ public sealed class CertificateService : ICertificateService
   /// <param name="keyName">Unique name of the key.</param>
   /// <param name="overwrite">
   ///   If true, an existing key is deleted. If false an exception is thrown if a key of the same name is already present.
-  ///   Setting this to true does not negate the value of the <paramref name="protectWithTpm"/> parameter!
   /// </param>
-  /// <param name="protectWithTpm">
-  ///   If set to true, TPM will be used to protect the key.
-  ///   <c>CryptGenKey error 0x8009001f Cannot find the requested object</c> means that TPM protected keys should not be used.
-  ///   <c>CryptGenKey error 0x80090010 The requested operation could not be completed due to a hardware device error.</c> means that TPM is configured incorrectly.
-  ///   Check the following registry keys:
-  ///   HKLM/SYSTEM/CurrentControlSet/Control/Cryptography
-  ///   HKLM/SYSTEM/CurrentControlSet/Control/Cryptography/Configuration\Local\SChannel
-  ///   HKLM/SYSTEM/CurrentControlSet/Control/Cryptography/Configuration\Local\SChannel\CspProviderFlags
-  ///   Suggested values for CspProviderFlags key:
-  ///    0x80000000 -> CRYPT_SILENT
-  ///    0x40000000 -> CRYPT_NCRYPT_TPM_PREFERRED
-  ///    0x20000000 -> CRYPT_NCRYPT_TPM_REQUIRED
-  ///    0x00000020 -> NCRYPT_TPM_CACHE_PER_USER_KEY_FLAG
-  /// </param>
+  /// <param name="exportable">If true, the private key can be exported.</param>
   /// <returns>Returns the key; otherwise a <see cref="CertificateServiceException"/>.</returns>
   /// <exception cref="ArgumentNullException">Is thrown in case a certificate null or empty value is provided.</exception>
   public Result<RSACryptoServiceProvider, CertificateServiceException> CreateServerCertificateCspKey(
     ICryptoKeyService cryptoKeyService,
     string keyName,
     bool overwrite,
-    bool protectWithTpm)
+    bool exportable)
   {
     Arguments.ThrowIfNull(cryptoKeyService, nameof(cryptoKeyService));
     Arguments.ThrowIfNullOrWhitespace(keyName, nameof(keyName));
@@ -233,7 +219,7 @@ public sealed class CertificateService : ICertificateService
         KeyNumber.Exchange,
         CreateServerCertificateKeySecurity(),
         overwrite,
-        protectWithTpm)
+        exportable)
       .MapFailure(ex => new CertificateServiceException($"Could not create server certificate CSP key '{keyName}'", ex));
 
     return result;
@@ -284,14 +270,14 @@ public sealed class CertificateService : ICertificateService
   /// <param name="cryptoKeyService">Crypto key service to be used.</param>
   /// <param name="keyName">Unique name of the key.</param>
   /// <param name="overwrite">If true, an existing key is deleted. If false an exception is thrown if a key of the same name is already present.</param>
-  /// <param name="useMachineKeyStore">Defines if the key is for the user or for the system.</param>
+  /// <param name="exportable">If true, the private key can be exported.</param>
   /// <returns>Returns the key; otherwise a <see cref="CertificateServiceException"/>.</returns>
   /// <exception cref="ArgumentNullException">Is thrown in case a certificate null or empty value is provided.</exception>
   public Result<RSACryptoServiceProvider, CertificateServiceException> CreateRootCertificateCspKey(
     ICryptoKeyService cryptoKeyService,
     string keyName,
     bool overwrite,
-    bool useMachineKeyStore)
+    bool exportable)
   {
     Arguments.ThrowIfNull(cryptoKeyService, nameof(cryptoKeyService));
     Arguments.ThrowIfNullOrWhitespace(keyName, nameof(keyName));
@@ -306,7 +292,7 @@ public sealed class CertificateService : ICertificateService
         KeyNumber.Signature,
         CreateRootCertificateKeySecurity(),
         overwrite,
-        useMachineKeyStore)
+        exportable)
       .MapFailure(ex => new CertificateServiceException($"Could not create root certificate CSP key '{keyName}'", ex));
 
     return result;

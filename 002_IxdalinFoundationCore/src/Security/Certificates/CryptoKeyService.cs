@@ -188,7 +188,7 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
         }
 
         /// <inheritdoc/>
-        public Result<RSACryptoServiceProvider, CryptoKeyServiceException> CreateCspKey(string keyName, int keyLengthInBits, KeyNumber keyNumber, FileSecurity? keyFileSecurityDescriptor, bool deleteKeyIfExists, bool persistKeyInCsp)
+        public Result<RSACryptoServiceProvider, CryptoKeyServiceException> CreateCspKey(string keyName, int keyLengthInBits, KeyNumber keyNumber, FileSecurity? keyFileSecurityDescriptor, bool deleteKeyIfExists, bool exportable)
         {
             Arguments.ThrowIfNullOrWhitespace(keyName, nameof(keyName));
 
@@ -218,10 +218,9 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                     ProviderName = "Microsoft Enhanced RSA and AES Cryptographic Provider",
                     KeyContainerName = keyName,
                     KeyNumber = (int)keyNumber,
-                    Flags = persistKeyInCsp ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseNonExportableKey,
+                    Flags = exportable ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseNonExportableKey,
                 };
-                // PersistKeyInCsp is always forced on, so the container survives disposal no
-                // matter what persistKeyInCsp says.
+                // PersistKeyInCsp is always on, so the key container survives disposal.
                 var ret = new RSACryptoServiceProvider(keyLengthInBits, parameters) { PersistKeyInCsp = true };
 
                 if (keyFileSecurityDescriptor is not null)

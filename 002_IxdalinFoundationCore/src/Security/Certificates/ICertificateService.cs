@@ -14,11 +14,11 @@ public interface ICertificateService
 
     Result<CngKey, CertificateServiceException> CreateServerCertificateCngKey(ICryptoKeyService cryptoKeyService, string keyName, bool overwrite, CngExportPolicies exportPolicy);
 
-    Result<RSACryptoServiceProvider, CertificateServiceException> CreateServerCertificateCspKey(ICryptoKeyService cryptoKeyService, string keyName, bool overwrite, bool protectWithTpm);
+    Result<RSACryptoServiceProvider, CertificateServiceException> CreateServerCertificateCspKey(ICryptoKeyService cryptoKeyService, string keyName, bool overwrite, bool exportable);
 
     Result<CngKey, CertificateServiceException> CreateRootCertificateCngKey(ICryptoKeyService cryptoKeyService, string keyName, bool overwrite, CngExportPolicies exportPolicy);
 
-    Result<RSACryptoServiceProvider, CertificateServiceException> CreateRootCertificateCspKey(ICryptoKeyService cryptoKeyService, string keyName, bool overwrite, bool useMachineKeyStore);
+    Result<RSACryptoServiceProvider, CertificateServiceException> CreateRootCertificateCspKey(ICryptoKeyService cryptoKeyService, string keyName, bool overwrite, bool exportable);
 
     Result<X509Certificate2, CertificateServiceException> CreateRootCertificate(CngKey cngKey, X500DistinguishedName issuerName, DateTimeOffset notBefore, DateTimeOffset notAfter);
 

@@ -18,7 +18,7 @@ public interface ICryptoKeyService
 
     Result<RSACryptoServiceProvider, CryptoKeyServiceException> OpenCspKey(string keyName, KeyNumber keyNumber);
 
-    Result<RSACryptoServiceProvider, CryptoKeyServiceException> CreateCspKey(string keyName, int keyLengthInBits, KeyNumber keyNumber, FileSecurity? keyFileSecurityDescriptor, bool deleteKeyIfExists, bool persistKeyInCsp);
+    Result<RSACryptoServiceProvider, CryptoKeyServiceException> CreateCspKey(string keyName, int keyLengthInBits, KeyNumber keyNumber, FileSecurity? keyFileSecurityDescriptor, bool deleteKeyIfExists, bool exportable);
 
     Result<Unit, CryptoKeyServiceException> DeleteCspKey(string keyName, KeyNumber keyNumber);
 }
