@@ -302,7 +302,8 @@ internal sealed partial class Commands
             return false;
         }
 
-        using (RSACng cngKey = new(openResult.Value))
+        using (CngKey openedKey = openResult.Value)
+        using (RSACng cngKey = new(openedKey))
         using (RSA? rsaPublicKey = certificate.GetRSAPublicKey())
         {
             // Equal RSA moduli mean the CNG key is the certificate's own key pair, so deleting it
