@@ -35,14 +35,14 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.Root)),
-            CertificateValidityDurationMaximum: Constants.CertificateValidityDurationMaximum,
-            KeyBackupStore: new[] {
+            validityDurationMaximum: Constants.CertificateValidityDurationMaximum,
+            additionalInstallStores: new[] {
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My),
             },
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new(new CryptoKeyId("VmsRoot_Key", CryptoKeyProviderType.Cng), true));
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new(new CryptoKeyId("VmsRoot_Key", CryptoKeyProviderType.Cng), true));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for BVMS Client Certificate.
@@ -54,11 +54,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                     null,
                     null),
                 new StoreInfo(StoreLocation.LocalMachine, StoreName.My)),
-            CertificateValidityDurationMaximum: null,
-            UseCspForSignedCertificates: null,
-            CertificateValidityExtraStores: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new(new CryptoKeyId("VmsClient_Key", CryptoKeyProviderType.Cng), false));
+            validityDurationMaximum: null,
+            hasSubjectAlternativeNames: null,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new(new CryptoKeyId("VmsClient_Key", CryptoKeyProviderType.Cng), false));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the VMS Intermediate Certificate.
@@ -73,11 +73,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My)),
-            CertificateValidityDurationMaximum: null,
-            UseCspForSignedCertificates: null,
-            CertificateValidityExtraStores: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new(new CryptoKeyId("VmsInt_Key", CryptoKeyProviderType.Cng), false));
+            validityDurationMaximum: null,
+            hasSubjectAlternativeNames: null,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new(new CryptoKeyId("VmsInt_Key", CryptoKeyProviderType.Cng), false));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the VMS Leaf Certificate.
@@ -92,11 +92,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My)),
-            CertificateValidityDurationMaximum: null,
-            UseCspForSignedCertificates: true,
-            CertificateValidityExtraStores: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new(new CryptoKeyId("VmsLeaf_Key", CryptoKeyProviderType.Cng), false));
+            validityDurationMaximum: null,
+            hasSubjectAlternativeNames: true,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new(new CryptoKeyId("VmsLeaf_Key", CryptoKeyProviderType.Cng), false));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the BVMS Root Certificate.
@@ -110,18 +110,18 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.Root)),
-            CertificateValidityDurationMaximum: Constants.CertificateValidityDurationMaximum,
-            KeyBackupStore: new[] {
+            validityDurationMaximum: Constants.CertificateValidityDurationMaximum,
+            additionalInstallStores: new[] {
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My),
             },
-            AdditionalAllowedStoresForPrivateKeyAccess: new[] {
+            additionalUninstallStores: new[] {
             new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.AuthRoot),
             },
-            CryptoKeyInfo: new CryptoKeyInfo(new CryptoKeyId("BvmsRoot_Key", CryptoKeyProviderType.Csp), true));
+            keyInfo: new CryptoKeyInfo(new CryptoKeyId("BvmsRoot_Key", CryptoKeyProviderType.Csp), true));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the BVMS Root Certificate in its legacy form (CN = BvmsRoot).
@@ -135,10 +135,10 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                  new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.Root)),
-            CertificateValidityDurationMaximum: null,
-            KeyBackupStore: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: new StoreInfo[] { new(StoreLocation.LocalMachine, StoreName.AuthRoot), new(StoreLocation.LocalMachine, StoreName.My) }.AsReadOnly(),
-            CryptoKeyInfo: null);
+            validityDurationMaximum: null,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: new StoreInfo[] { new(StoreLocation.LocalMachine, StoreName.AuthRoot), new(StoreLocation.LocalMachine, StoreName.My) }.AsReadOnly(),
+            keyInfo: null);
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the BVMS Server Certificate.
@@ -152,11 +152,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My)),
-            CertificateValidityDurationMaximum: Constants.CertificateValidityDurationMaximum,
-            UseCspForSignedCertificates: false,
-            CertificateValidityExtraStores: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new CryptoKeyInfo(new CryptoKeyId("IxdalinVms_Key", CryptoKeyProviderType.Csp), false));
+            validityDurationMaximum: Constants.CertificateValidityDurationMaximum,
+            hasSubjectAlternativeNames: false,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new CryptoKeyInfo(new CryptoKeyId("IxdalinVms_Key", CryptoKeyProviderType.Csp), false));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the BVMS Server Certificate in its legacy form (CN = IxdalinVms).
@@ -170,11 +170,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My)),
-            CertificateValidityDurationMaximum: null,
-            UseCspForSignedCertificates: false,
-            CertificateValidityExtraStores: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new CryptoKeyInfo(new CryptoKeyId("IxdalinVmsKeys", CryptoKeyProviderType.Csp), false));
+            validityDurationMaximum: null,
+            hasSubjectAlternativeNames: false,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new CryptoKeyInfo(new CryptoKeyId("IxdalinVmsKeys", CryptoKeyProviderType.Csp), false));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the BVMS Authorization Certificate.
@@ -188,11 +188,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My)),
-            CertificateValidityDurationMaximum: null,
-            UseCspForSignedCertificates: true,
-            CertificateValidityExtraStores: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new CryptoKeyInfo(new CryptoKeyId("BvmsAuth_Key", CryptoKeyProviderType.Cng), false));
+            validityDurationMaximum: null,
+            hasSubjectAlternativeNames: true,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new CryptoKeyInfo(new CryptoKeyId("BvmsAuth_Key", CryptoKeyProviderType.Cng), false));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the BVMS Authorization Certificate in its legacy form (CN = BvmsAuth).
@@ -206,26 +206,26 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My)),
-            CertificateValidityDurationMaximum: null,
-            UseCspForSignedCertificates: true,
-            CertificateValidityExtraStores: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new CryptoKeyInfo(new CryptoKeyId("IxdalinVmsKeys", CryptoKeyProviderType.Csp), false));
+            validityDurationMaximum: null,
+            hasSubjectAlternativeNames: true,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new CryptoKeyInfo(new CryptoKeyId("IxdalinVmsKeys", CryptoKeyProviderType.Csp), false));
 
         /// <summary>
         /// A <see cref="CertificateDescriptor"/> for the LPR server root certificate.
         /// </summary>
         public static readonly RootCertificateDescriptor BvmsLprServer = new RootCertificateDescriptor(
-            CertificateInfo: CertificateInfo.New(
+            certificateInfo: CertificateInfo.New(
                 CertificateId.NewRootCertificateId(
                 new X500DistinguishedName("CN=BvmsLpr_Server, O=Ixdalin Sicherheitssysteme GmbH, C=DE"), null, null),
                 new StoreInfo(
                     StoreLocation.LocalMachine,
                     StoreName.My)),
-            CertificateValidityDurationMaximum: null,
-            KeyBackupStore: Array.Empty<StoreInfo>(),
-            AdditionalAllowedStoresForPrivateKeyAccess: Array.Empty<StoreInfo>(),
-            CryptoKeyInfo: new CryptoKeyInfo(new CryptoKeyId("BvmsLpr_Server_Key", CryptoKeyProviderType.Cng), false));
+            validityDurationMaximum: null,
+            additionalInstallStores: Array.Empty<StoreInfo>(),
+            additionalUninstallStores: Array.Empty<StoreInfo>(),
+            keyInfo: new CryptoKeyInfo(new CryptoKeyId("BvmsLpr_Server_Key", CryptoKeyProviderType.Cng), false));
 
         /// <summary>
         /// Gets all root certificates.

@@ -13,24 +13,24 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
         /// <summary>
         /// Initialize a new instance of <see cref="RootCertificateDescriptor"/> class.
         /// </summary>
-        /// <param name="CertificateInfo">The certificate info for this self-signed certificate.</param> 
-        /// <param name="CertificateValidityDurationMaximum">The maximum duration of certificate validity or no value if none.</param>
-        /// <param name="KeyBackupStore">The list of certificate store info used to look for a certificate fulfilling the requirements of this descriptor.</param>
-        /// <param name="AdditionalAllowedStoresForPrivateKeyAccess">The list of certificate store info used to store a certificate fulfilling the requirements of this descriptor.</param>
-        /// <param name="CryptoKeyInfo">The key info for this self-signed certificate.</param>
+        /// <param name="certificateInfo">The certificate info for this self-signed certificate.</param> 
+        /// <param name="validityDurationMaximum">The maximum duration of certificate validity or no value if none.</param>
+        /// <param name="additionalInstallStores">The stores to install the certificate in addition, which are also searched.</param>
+        /// <param name="additionalUninstallStores">The stores to uninstall the certificate in addition, which are also searched.</param>
+        /// <param name="keyInfo">The key info for this self-signed certificate.</param>
         public RootCertificateDescriptor(
-            CertificateInfo CertificateInfo,
-            Nullable<TimeSpan> CertificateValidityDurationMaximum,
-            IEnumerable<StoreInfo> KeyBackupStore,
-            IEnumerable<StoreInfo> AdditionalAllowedStoresForPrivateKeyAccess,
-            CryptoKeyInfo? CryptoKeyInfo
-        ) : base(CertificateInfo, CertificateValidityDurationMaximum, KeyBackupStore, AdditionalAllowedStoresForPrivateKeyAccess, CryptoKeyInfo)
+            CertificateInfo certificateInfo,
+            Nullable<TimeSpan> validityDurationMaximum,
+            IEnumerable<StoreInfo> additionalInstallStores,
+            IEnumerable<StoreInfo> additionalUninstallStores,
+            CryptoKeyInfo? keyInfo
+        ) : base(certificateInfo, validityDurationMaximum, additionalInstallStores, additionalUninstallStores, keyInfo)
         {
-            Arguments.ThrowIf(CertificateInfo, value => value.Id.SubjectName == null, nameof(CertificateInfo), "Subject name cannot be null or whitespace.");
-            Arguments.ThrowIf(CertificateInfo, value => value.Id.IssuerName == null, nameof(CertificateInfo), "Issuer name cannot be null or whitespace.");
+            Arguments.ThrowIf(certificateInfo, value => value.Id.SubjectName == null, nameof(certificateInfo), "Subject name cannot be null or whitespace.");
+            Arguments.ThrowIf(certificateInfo, value => value.Id.IssuerName == null, nameof(certificateInfo), "Issuer name cannot be null or whitespace.");
             // Runs after the two null checks above, so both names are non-null here. A root must
             // be self-signed, so its subject and issuer have to compare equal.
-            Arguments.ThrowIf(CertificateInfo, value => CertificateHelper.CompareDistinguishedName(value.Id.SubjectName!, value.Id.IssuerName!) != 0, nameof(CertificateInfo), "Subject name must be equal to issuer name.");
+            Arguments.ThrowIf(certificateInfo, value => CertificateHelper.CompareDistinguishedName(value.Id.SubjectName!, value.Id.IssuerName!) != 0, nameof(certificateInfo), "Subject name must be equal to issuer name.");
         }
 
         /// <summary>

@@ -11,27 +11,27 @@ public record ServerCertificateDescriptor : CertificateDescriptor
 {
     /// <inheritdoc cref="CertificateDescriptor(CertificateInfo, TimeSpan?, IEnumerable{StoreInfo}, IEnumerable{StoreInfo}, CryptoKeyInfo?)"/>
     public ServerCertificateDescriptor(
-        CertificateInfo CertificateInfo,
-        TimeSpan? CertificateValidityDurationMaximum,
-        bool? UseCspForSignedCertificates,
-        IEnumerable<StoreInfo> CertificateValidityExtraStores,
-        IEnumerable<StoreInfo> AdditionalAllowedStoresForPrivateKeyAccess,
-        CryptoKeyInfo? CryptoKeyInfo = default)
+        CertificateInfo certificateInfo,
+        TimeSpan? validityDurationMaximum,
+        bool? hasSubjectAlternativeNames,
+        IEnumerable<StoreInfo> additionalInstallStores,
+        IEnumerable<StoreInfo> additionalUninstallStores,
+        CryptoKeyInfo? keyInfo = default)
         : base(
-            CertificateInfo,
-            CertificateValidityDurationMaximum,
-            CertificateValidityExtraStores,
-            AdditionalAllowedStoresForPrivateKeyAccess,
-            CryptoKeyInfo)
+            certificateInfo,
+            validityDurationMaximum,
+            additionalInstallStores,
+            additionalUninstallStores,
+            keyInfo)
     {
         // Only a null subject name is rejected here, although the message also mentions
         // whitespace.
-        CertificateInfo.ThrowIf(
+        certificateInfo.ThrowIf(
             value => value.Id.SubjectName == null,
-            nameof(CertificateInfo),
+            nameof(certificateInfo),
             "Subject name cannot be null or whitespace.");
         
-        HasSubjectAlternativeNames = UseCspForSignedCertificates;
+        HasSubjectAlternativeNames = hasSubjectAlternativeNames;
     }
 
     /// <summary>
