@@ -77,11 +77,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
         /// Creates a new self-signed root certificate.
         /// </summary>
         /// <param name="context">The context with relevant services.</param>
-        /// <param name="writable">Use new or existing key-value pair.</param>
+        /// <param name="forceCreate">If <c>true</c> always create a new key pair, otherwise use the existing one if it opens.</param>
         /// <returns>The result of a service operation.</returns>
         public Result<X509Certificate2, CertificateServiceException> CreateCertificate(
             Context context,
-            bool writable
+            bool forceCreate
         )
         {
             X500DistinguishedName GetUnambiguousSubjectName()
@@ -113,7 +113,7 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
             switch (KeyInfo!.Id.ProviderType)
             {
                 case CryptoKeyProviderType.Cng:
-                    var cngKeyResult = CreateOrOpenCngKey(context, writable);
+                    var cngKeyResult = CreateOrOpenCngKey(context, forceCreate);
                     if (!cngKeyResult.IsOk)
                     {
                         return cngKeyResult.Failure!;
@@ -121,7 +121,7 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                     return context.CertificateService.CreateRootCertificate(cngKeyResult.Value, GetUnambiguousSubjectName(), validityBeginDateTime, validityEndDateTime);
 
                 case CryptoKeyProviderType.Csp:
-                    var cspKeyResult = CreateOrOpenCspKey(context, writable);
+                    var cspKeyResult = CreateOrOpenCspKey(context, forceCreate);
                     if (!cspKeyResult.IsOk)
                     {
                         return cspKeyResult.Failure!;
@@ -137,7 +137,7 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
 
         public override Result<CngKey, CertificateServiceException> CreateOrOpenCngKey(
             Context context,
-            bool writable
+            bool forceCreate
         )
         {
             if (KeyInfo == null)
@@ -151,14 +151,14 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
             // created, not when an existing one is opened.
             var cngKeyOptions = KeyInfo.Exportable ? CngExportPolicies.AllowExport : CngExportPolicies.None;
 
-            if (writable)
+            if (forceCreate)
             {
-                // Writable skips opening an existing key and always asks the service to create
+                // forceCreate skips opening an existing key and always asks the service to create
                 // one, passing true.
                 return context.CertificateService.CreateRootCertificateCngKey(context.CryptoKeyService, KeyInfo.Id.Name!, true, cngKeyOptions);
             }
 
-            // When not writable, an existing key is reused if it opens. Any open failure is
+            // Without forceCreate, an existing key is reused if it opens. Any open failure is
             // discarded and the code falls through to create the key with the flag false.
             var getResult = context.CryptoKeyService
                 .OpenCngKey(KeyInfo.Id.Name!)
@@ -172,7 +172,7 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
 
         public override Result<RSACryptoServiceProvider, CertificateServiceException> CreateOrOpenCspKey(
             Context context,
-            bool writable
+            bool forceCreate
         )
         {
             if (KeyInfo == null)
@@ -182,7 +182,7 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
 
             context.Logger.LogInfo($"Creating or opening CSP key for root certificate '{CertificateInfo.Id}'");
 
-            if (writable)
+            if (forceCreate)
             {
                 return context.CertificateService.CreateRootCertificateCspKey(context.CryptoKeyService, KeyInfo.Id.Name!, true, KeyInfo.Exportable);
             }
@@ -243,7 +243,7 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
                 }
             }
 
-            // Rotation always passes writable true, so a new key is requested rather than the
+            // Rotation always passes forceCreate true, so a new key is requested rather than the
             // stored one being opened.
             var createCertificateResult = CreateCertificate(context, true);
             if (!createCertificateResult.IsOk)
