@@ -269,11 +269,11 @@ internal sealed partial class Commands
     // collisions. This is especially problematic if the CNG key does NOT accompany the certificate since the
     // certificate can then no longer be used. The whole logic is necessary because the VMS Client and Security
     // applications have historically chosen to create CNG keys, the purpose of which is unclear.
-    private bool DeleteStaleShadowingCngKey(CertificateDescriptor certificateInstance, X509Certificate2 certificate)
+    private bool DeleteStaleShadowingCngKey(CertificateDescriptor certificateDescriptor, X509Certificate2 certificate)
     {
         // Only CSP keys can be shadowed by a CNG key of the same name; a descriptor without key
         // info or with a CNG key has nothing to clean up.
-        if (certificateInstance.KeyInfo?.Id is not { ProviderType: CryptoKeyProviderType.Csp } keyId)
+        if (certificateDescriptor.KeyInfo?.Id is not { ProviderType: CryptoKeyProviderType.Csp } keyId)
         {
             return true;
         }

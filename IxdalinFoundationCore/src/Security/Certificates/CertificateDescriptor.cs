@@ -689,10 +689,10 @@ public abstract record CertificateDescriptor
         TimeSpan? validityDurationMaximum)
     {
         // A null start means the window opens at `now`.
-        var notBeforeStartNotBefore = notBeforeStart ?? now;
+        var effectiveNotBeforeStart = notBeforeStart ?? now;
         // A null limit defaults to start plus the global maximum. This limit is counted from the
         // requested start, while the duration below is counted from the actual notBefore.
-        var notAfterNotAfter = notAfterLimit ?? (notBeforeStartNotBefore + Constants.CertificateValidityDurationMaximum);
+        var effectiveNotAfterLimit = notAfterLimit ?? (effectiveNotBeforeStart + Constants.CertificateValidityDurationMaximum);
         var validityDuration = validityDurationMaximum ?? Constants.CertificateValidityDurationMaximum;
 
         // A per-descriptor maximum larger than the global constant is cut down to the constant, so
@@ -706,17 +706,17 @@ public abstract record CertificateDescriptor
         // raised to now. Example: now = T and start = T+2d give notBefore = T+2d. Start = T-5d
         // gives notBefore = T.
         var notBefore = now;
-        if (notBefore < notBeforeStartNotBefore)
+        if (notBefore < effectiveNotBeforeStart)
         {
-            notBefore = notBeforeStartNotBefore;
+            notBefore = effectiveNotBeforeStart;
         }
 
         // The end is notBefore plus the duration, capped at the limit. Example: notBefore = T+2d
         // and duration = 10d give T+12d. With a limit of T+5d the result is T+5d instead.
         var notAfter = notBefore + validityDuration;
-        if (notAfter > notAfterNotAfter)
+        if (notAfter > effectiveNotAfterLimit)
         {
-            notAfter = notAfterNotAfter;
+            notAfter = effectiveNotAfterLimit;
         }
 
         return (notBefore, notAfter);

@@ -824,12 +824,12 @@ public sealed class CertificateService : ICertificateService
     request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, critical: false));
 
     // Add the AuthorityKeyIdentifier built from the parent's SubjectKeyIdentifier
-    X509SubjectKeyIdentifierExtension? parentAuthorityKeyIdentifier =
+    X509SubjectKeyIdentifierExtension? parentSubjectKeyIdentifier =
       parentCertificate.Extensions.OfType<X509SubjectKeyIdentifierExtension>().FirstOrDefault();
-    if (parentAuthorityKeyIdentifier is not null)
+    if (parentSubjectKeyIdentifier is not null)
       request.CertificateExtensions.Add(
         BuildAuthorityKeyIdentifierFromSki(
-          parentSki: parentAuthorityKeyIdentifier));
+          parentSki: parentSubjectKeyIdentifier));
 
     // Add empty CRL distribution points
     request.CertificateExtensions.Add(new X509Extension(
