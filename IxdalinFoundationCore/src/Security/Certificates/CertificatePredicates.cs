@@ -7,29 +7,25 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
 {
     public static class CertificatePredicates
     {
-        public static Func<X509Certificate2, bool> And(params Func<X509Certificate2, bool>[] c)
+        public static Func<X509Certificate2, bool> And(params Func<X509Certificate2, bool>[] predicates)
         {
-            var predicates = c;
             Arguments.ThrowIfNullOrContainsNull(predicates, nameof(predicates));
             // The predicates array is captured, not copied; an empty array matches every
             // certificate.
             return cert => Array.TrueForAll(predicates, predicate => predicate(cert));
         }
-        public static Func<X509Certificate2, bool> Not(Func<X509Certificate2, bool> c)
+        public static Func<X509Certificate2, bool> Not(Func<X509Certificate2, bool> predicate)
         {
-            var predicate = c;
             Arguments.ThrowIfNull(predicate, nameof(predicate));
             return cert => !predicate(cert);
         }
-        public static Func<X509Certificate2, bool> HasThumbprint(string c)
+        public static Func<X509Certificate2, bool> HasThumbprint(string thumbprint)
         {
-            var thumbprint = c;
             Arguments.ThrowIfNullOrWhitespace(thumbprint, nameof(thumbprint));
             return cert => CertificateHelper.HasThumbprint(cert, thumbprint);
         }
-        public static Func<X509Certificate2, bool> IsObsolete(X509Certificate2 c)
+        public static Func<X509Certificate2, bool> IsObsolete(X509Certificate2 certificateToKeep)
         {
-            var certificateToKeep = c;
             Arguments.ThrowIfNull(certificateToKeep, nameof(certificateToKeep));
 
             // Identity of the certificate to keep; clearing serial number and thumbprint in the
@@ -52,10 +48,8 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
         /// <summary>
         /// No null check on options; the logger is optional and passed through as given.
         /// </summary>
-        public static Func<X509Certificate2, bool> IsValid(CertificateVerificationOptions c, DelegateLogger? n = default)
+        public static Func<X509Certificate2, bool> IsValid(CertificateVerificationOptions options, DelegateLogger? logger = default)
         {
-            var options = c;
-            var logger = n;
             return cert =>
             {
                 // A failed verification result counts as invalid rather than throwing, so one bad
@@ -71,24 +65,22 @@ namespace Ixdalin.Foundation.Core.Security.Certificates
             };
         }
 
-        public static Func<X509Certificate2, bool> HasSubjectName(X500DistinguishedName c)
+        public static Func<X509Certificate2, bool> HasSubjectName(X500DistinguishedName subjectName)
         {
-            var subjectName = c;
             Arguments.ThrowIfNull(subjectName, nameof(subjectName));
             return cert => CertificateHelper.HasSubjectName(cert, subjectName);
         }
 
-        public static Func<X509Certificate2, bool> HasIssuerName(X500DistinguishedName c)
+        public static Func<X509Certificate2, bool> HasIssuerName(X500DistinguishedName issuerName)
         {
-            var issuerName = c;
             Arguments.ThrowIfNull(issuerName, nameof(issuerName));
             return cert => CertificateHelper.HasIssuerName(cert, issuerName);
         }
-        public static Func<X509Certificate2, bool> MatchesCertificateId(CertificateId c)
+        public static Func<X509Certificate2, bool> MatchesCertificateId(CertificateId certificateId)
         {
             // Returns the id's own method, so the filter follows any later changes to that same id
             // instance.
-            return c.MatchesCertificate;
+            return certificateId.MatchesCertificate;
         }
     }
 }

@@ -7,9 +7,9 @@ namespace Ixdalin.Foundation.Core.Security.Certificates;
 /// </summary>
 public class CryptoKeyServiceException : Exception
 {
-    public CryptoKeyServiceException(String c) : base(c) { }
+    public CryptoKeyServiceException(String message) : base(message) { }
     /// <summary>
     /// Keeps the underlying failure as InnerException alongside the message.
     /// </summary>
-    public CryptoKeyServiceException(String c, Exception n) : base(c, n) { }
+    public CryptoKeyServiceException(String message, Exception innerException) : base(message, innerException) { }
 }
