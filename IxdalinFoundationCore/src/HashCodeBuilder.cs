@@ -21,7 +21,6 @@ namespace Ixdalin.Foundation.Core
 
         public HashCodeBuilder(int initialHash, int multiplier)
         {
-            _multiplier = DefaultMultiplier;
             if (multiplier == 0)
                 throw new ArgumentOutOfRangeException(nameof(multiplier), "multiplier must not be zero");
             // An odd multiplier is invertible modulo 2^32, so no input bits are lost; zero is

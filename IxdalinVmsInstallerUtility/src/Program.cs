@@ -26,7 +26,7 @@ internal sealed class Program
             return -1;
         }
 
-        string command = args[0].ToLower(CultureInfo.InvariantCulture);
+        string command = args[0];
         // "--debug" is looked for anywhere in the arguments. If it comes first, it is taken as the
         // command and is rejected as unknown.
         LogLevel logLevel = args.Contains("--debug") ? LogLevel.Debug : LogLevel.Info;

@@ -55,7 +55,6 @@ namespace Ixdalin.Foundation.Core.Logging
             _logInfoAction = NoLogAction;
             _logWarningAction = NoLogAction;
             _logErrorAction = NoLogAction;
-            LogLevel = LogLevel.None;
 
             LogLevel = logLevel ?? LogLevel.None;
 

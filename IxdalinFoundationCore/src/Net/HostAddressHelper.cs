@@ -97,10 +97,9 @@ internal static class HostAddressHelper
                 """);
         }
 
-        var dnsHostName = Dns.GetHostName();
-        if (dnsHostName is { } dn && !string.IsNullOrWhiteSpace(dn))
+        if (Dns.GetHostName() is { } dnsHostName && !string.IsNullOrWhiteSpace(dnsHostName))
         {
-            return dn;
+            return dnsHostName;
         }
 
         // Reached only when both the registry and DNS give no usable name.

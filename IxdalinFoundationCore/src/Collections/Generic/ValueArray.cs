@@ -75,15 +75,13 @@ namespace Ixdalin.Foundation.Core.Collections.Generic
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (System.Collections.IEnumerator)_values.GetEnumerator();
+            return _values.GetEnumerator();
         }
 
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            HashCodeBuilder builder = HashCodeBuilder.Create(0);
-            builder = builder.AddObjects(_values);
-            return builder.GetHashCode();
+            return HashCodeBuilder.Create(0).AddObjects(_values).GetHashCode();
         }
 
         /// <inheritdoc cref="IReadOnlyCollection{T}.Count" />

@@ -49,7 +49,7 @@ public static class CertificateHelper
 		var cnParts = subject.Split([','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
 			.Where(part => part.StartsWith("CN=", StringComparison.OrdinalIgnoreCase));
 
-		return cnParts?.Select(part => part.Substring("CN=".Length)).FirstOrDefault();
+		return cnParts.Select(part => part.Substring("CN=".Length)).FirstOrDefault();
 	}
 
 	/// <summary>
@@ -481,14 +481,12 @@ public static class CertificateHelper
 			{
 				if (options.ExpectedSubjectAlternativeNames != null)
 				{
+					log.LogDebug($"Verifying expected SANs for certificate '{certificate.ToLogString()}'");
+					var (success, issues) = VerifyExpectedSubjectAlternativeNames(options.ExpectedSubjectAlternativeNames);
+					if (!success)
 					{
-						log.LogDebug($"Verifying expected SANs for certificate '{certificate.ToLogString()}'");
-						var (success, issues) = VerifyExpectedSubjectAlternativeNames(options.ExpectedSubjectAlternativeNames);
-						if (!success)
-						{
-							problems.AddRange(issues);
-							log.LogWarning($"Verification of expected SANs failed: {string.Join(", ", issues)}");
-						}
+						problems.AddRange(issues);
+						log.LogWarning($"Verification of expected SANs failed: {string.Join(", ", issues)}");
 					}
 				}
 

@@ -143,8 +143,7 @@ public sealed class CertificateService : ICertificateService
   public Result<IReadOnlyList<byte>, CertificateServiceException> CreateSerialNumber()
   {
     // A new GUID supplies 16 random bytes, which are used directly as the serial number.
-    Guid serialNumber = Guid.NewGuid();
-    return serialNumber.ToByteArray();
+    return Guid.NewGuid().ToByteArray();
   }
 
   #endregion
@@ -175,7 +174,7 @@ public sealed class CertificateService : ICertificateService
 
     // Server keys are 3072-bit RSA with every CNG usage, so the same key can sign and decrypt
     // during TLS key exchange.
-    Result<CngKey, CertificateServiceException> result = cryptoKeyService
+    return cryptoKeyService
       .CreateCngKey(
         keyName,
         3072,
@@ -184,8 +183,6 @@ public sealed class CertificateService : ICertificateService
         overwrite,
         exportPolicy)
       .MapFailure(ex => new CertificateServiceException($"Could not create server certificate CNG key '{keyName}'", ex));
-
-    return result;
   }
 
   /// <summary>
@@ -212,7 +209,7 @@ public sealed class CertificateService : ICertificateService
 
     // KeyNumber.Exchange lets the CSP key be used for both key exchange and signatures, matching
     // the KeyEncipherment and DigitalSignature usages on server certificates.
-    Result<RSACryptoServiceProvider, CertificateServiceException> result = cryptoKeyService
+    return cryptoKeyService
       .CreateCspKey(
         keyName,
         3072,
@@ -221,8 +218,6 @@ public sealed class CertificateService : ICertificateService
         overwrite,
         exportable)
       .MapFailure(ex => new CertificateServiceException($"Could not create server certificate CSP key '{keyName}'", ex));
-
-    return result;
   }
 
   #endregion
@@ -251,7 +246,7 @@ public sealed class CertificateService : ICertificateService
 
     // Root keys are larger (4096-bit) and restricted to signing, because they only sign
     // certificates and CRLs.
-    Result<CngKey, CertificateServiceException> result = cryptoKeyService
+    return cryptoKeyService
       .CreateCngKey(
         keyName,
         4096,
@@ -260,8 +255,6 @@ public sealed class CertificateService : ICertificateService
         overwrite,
         exportPolicy)
       .MapFailure(ex => new CertificateServiceException($"Could not create root certificate CNG key '{keyName}'", ex));
-
-    return result;
   }
 
   /// <summary>
@@ -285,7 +278,7 @@ public sealed class CertificateService : ICertificateService
     Logger.LogDebug($"Creating root certificate CSP key '{keyName}'");
 
     // KeyNumber.Signature restricts the CSP root key to signing, in line with the CNG root key.
-    Result<RSACryptoServiceProvider, CertificateServiceException> result = cryptoKeyService
+    return cryptoKeyService
       .CreateCspKey(
         keyName,
         4096,
@@ -294,8 +287,6 @@ public sealed class CertificateService : ICertificateService
         overwrite,
         exportable)
       .MapFailure(ex => new CertificateServiceException($"Could not create root certificate CSP key '{keyName}'", ex));
-
-    return result;
   }
 
   #endregion

@@ -10,7 +10,7 @@ public static class CertificateServiceExtensions
     /// </summary>
     public static IDictionary<StoreInfo, Result<X509Certificate2[], CertificateServiceException>> FindAllCertificates(this
         ICertificateService certificateService, IEnumerable<StoreInfo> storeInfos, CertificateId certificateId,
-        Func<X509Certificate2, bool>? predicate = default!)
+        Func<X509Certificate2, bool>? predicate = null)
     {
         Arguments.ThrowIfNull(certificateService, nameof(certificateService));
 
@@ -58,7 +58,7 @@ public static class CertificateServiceExtensions
         foreach (var storeInfo in allStoreInfos)
         {
             // Failures are collected rather than thrown so that later stores are still attempted.
-            InstallCertificate(storeInfo, ref certificateService, ref certificate, storePrivateKey)
+            InstallCertificate(storeInfo, certificateService, certificate, storePrivateKey)
                 .OnFailure(errors.Add);
         }
 
@@ -73,7 +73,7 @@ public static class CertificateServiceExtensions
     /// </summary>
     public static Result<Unit, CertificateServiceException> UninstallCertificates(this ICertificateService
         certificateService, CertificateId certificateId, IEnumerable<StoreInfo> storeInfos,
-        Func<X509Certificate2, bool>? predicate = default!)
+        Func<X509Certificate2, bool>? predicate = null)
     {
         Arguments.ThrowIfNull(certificateService, nameof(certificateService));
 
@@ -86,7 +86,7 @@ public static class CertificateServiceExtensions
 
         foreach (var storeInfo in allStoreInfos)
         {
-            UninstallCertificates(storeInfo, ref certificateService, ref certificateId, predicate)
+            UninstallCertificates(storeInfo, certificateService, certificateId, predicate)
                 .OnFailure(errors.Add);
         }
 
@@ -99,8 +99,8 @@ public static class CertificateServiceExtensions
     /// Opens the store read-write, which can fail without sufficient rights; that failure is
     /// returned as a result rather than thrown.
     /// </summary>
-    private static Result<Unit, CertificateServiceException> InstallCertificate(StoreInfo storeInfo, ref ICertificateService certificateService,
-        ref X509Certificate2 certificate, bool storePrivateKey)
+    private static Result<Unit, CertificateServiceException> InstallCertificate(StoreInfo storeInfo, ICertificateService certificateService,
+        X509Certificate2 certificate, bool storePrivateKey)
     {
         try
         {
@@ -118,8 +118,8 @@ public static class CertificateServiceExtensions
         }
     }
 
-    private static Result<Unit, CertificateServiceException> UninstallCertificates(StoreInfo storeInfo, ref ICertificateService certificateService,
-        ref CertificateId certificateId, Func<X509Certificate2, bool>? predicate)
+    private static Result<Unit, CertificateServiceException> UninstallCertificates(StoreInfo storeInfo, ICertificateService certificateService,
+        CertificateId certificateId, Func<X509Certificate2, bool>? predicate)
     {
         try
         {

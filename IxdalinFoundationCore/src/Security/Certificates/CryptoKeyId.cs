@@ -16,7 +16,7 @@ public sealed record CryptoKeyId
     /// </summary>
     /// <param name="name">The crypographic key name.</param>
     /// <param name="providerType">The crypographic key storage provider (KSP) type.</param>
-    public CryptoKeyId(string name, Certificates.CryptoKeyProviderType providerType)
+    public CryptoKeyId(string name, CryptoKeyProviderType providerType)
     {
         // The name goes through Arguments.ThrowIfNullOrWhitespace, so the check runs for every
         // instance.
@@ -34,7 +34,7 @@ public sealed record CryptoKeyId
     /// <summary>
     /// Gets the crypographic key storage provider (KSP) type.
     /// </summary>
-    public Certificates.CryptoKeyProviderType ProviderType { get; }
+    public CryptoKeyProviderType ProviderType { get; }
 
     /// <summary>
     /// Returns a new <see cref="string"/> that represents the current instance.

@@ -54,10 +54,9 @@ namespace Ixdalin.Foundation.Core.Security.Certificates {
 			if (obj == null) {
 				return -1;
 			}
-			if (!(obj is StoreInfo)) {
+			if (obj is not StoreInfo other) {
 				throw new ArgumentException("Object must be of type 'CertificateId'");
 			}
-			var other = (StoreInfo)obj;
 			return this.CompareTo(other);
 		}
 
@@ -74,12 +73,11 @@ namespace Ixdalin.Foundation.Core.Security.Certificates {
 		/// gives 1252698711.
 		/// </summary>
 		public override int GetHashCode() {
-			int hashCode = EqualityComparer<StoreLocation>.Default.GetHashCode(this.storeLocation) * -1521134295
+			return EqualityComparer<StoreLocation>.Default.GetHashCode(this.storeLocation) * -1521134295
 				+ EqualityComparer<StoreName>.Default.GetHashCode(this.storeName);
-			return hashCode;
 		}
 
-		public override bool Equals(object obj) => obj is StoreInfo && this.Equals((StoreInfo)obj);
+		public override bool Equals(object obj) => obj is StoreInfo other && this.Equals(other);
 
 		public bool Equals(StoreInfo obj) =>
 			EqualityComparer<StoreLocation>.Default.Equals(this.storeLocation, obj.storeLocation)
