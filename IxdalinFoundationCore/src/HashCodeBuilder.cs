@@ -9,7 +9,7 @@ namespace Ixdalin.Foundation.Core
     /// </summary>
     public readonly struct HashCodeBuilder : IEquatable<HashCodeBuilder>
     {
-        private const int DefaultMultiplier = -1521134295;
+        internal const int DefaultMultiplier = -1521134295;
 
         private readonly int _hash;
         private readonly int _multiplier;

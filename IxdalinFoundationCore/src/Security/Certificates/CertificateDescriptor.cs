@@ -323,20 +323,20 @@ public abstract record CertificateDescriptor
         // without the other would break dictionary and set behaviour for descriptors.
         var hashCode = System.Collections.Generic.EqualityComparer<Type>
             .Default.GetHashCode(this.EqualityContract);
-        // -1521134295 is the multiplier used to combine the field hashes one after another. The
-        // field order matters only for the value produced, not for correctness.
-        hashCode = hashCode * -1521134295 + System.Collections.Generic.EqualityComparer<TimeSpan?>
+        // HashCodeBuilder.DefaultMultiplier is the multiplier used to combine the field hashes one
+        // after another. The field order matters only for the value produced, not for correctness.
+        hashCode = hashCode * HashCodeBuilder.DefaultMultiplier + System.Collections.Generic.EqualityComparer<TimeSpan?>
             .Default.GetHashCode(this._validityDurationMaximum);
-        hashCode = hashCode * -1521134295 + System.Collections.Generic.EqualityComparer<
+        hashCode = hashCode * HashCodeBuilder.DefaultMultiplier + System.Collections.Generic.EqualityComparer<
             IReadOnlyList<StoreInfo>>
             .Default.GetHashCode(this._additionalInstallStores);
-        hashCode = hashCode * -1521134295 + System.Collections.Generic.EqualityComparer<
+        hashCode = hashCode * HashCodeBuilder.DefaultMultiplier + System.Collections.Generic.EqualityComparer<
             IReadOnlyList<StoreInfo>>
             .Default.GetHashCode(this._additionalUninstallStores);
-        hashCode = hashCode * -1521134295 + System.Collections.Generic.EqualityComparer<
+        hashCode = hashCode * HashCodeBuilder.DefaultMultiplier + System.Collections.Generic.EqualityComparer<
             CertificateInfo>
             .Default.GetHashCode(this._certificateInfo);
-        hashCode = hashCode * -1521134295 + System.Collections.Generic.EqualityComparer<
+        hashCode = hashCode * HashCodeBuilder.DefaultMultiplier + System.Collections.Generic.EqualityComparer<
             CryptoKeyInfo>
             .Default.GetHashCode(this._keyInfo);
         return hashCode;
@@ -497,9 +497,9 @@ public abstract record CertificateDescriptor
             // when they share equal logger and service instances.
             var hashCode = System.Collections.Generic.EqualityComparer<DelegateLogger>
                 .Default.GetHashCode(this._logger);
-            hashCode = hashCode * -1521134295 + System.Collections.Generic.EqualityComparer<ICertificateService>
+            hashCode = hashCode * HashCodeBuilder.DefaultMultiplier + System.Collections.Generic.EqualityComparer<ICertificateService>
                 .Default.GetHashCode(this._certificateService);
-            hashCode = hashCode * -1521134295 + System.Collections.Generic.EqualityComparer<ICryptoKeyService>
+            hashCode = hashCode * HashCodeBuilder.DefaultMultiplier + System.Collections.Generic.EqualityComparer<ICryptoKeyService>
                 .Default.GetHashCode(this._cryptoKeyService);
             return hashCode;
         }

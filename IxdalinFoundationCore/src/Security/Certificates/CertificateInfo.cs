@@ -91,7 +91,7 @@ public readonly struct CertificateInfo: IEquatable<CertificateInfo>
         // In the default unchecked context the multiplication wraps on overflow instead of
         // throwing.
         return 0
-             + EqualityComparer<CertificateId>.Default.GetHashCode(_id) * -1521134295
+             + EqualityComparer<CertificateId>.Default.GetHashCode(_id) * HashCodeBuilder.DefaultMultiplier
              + EqualityComparer<StoreInfo>.Default.GetHashCode(_storeInfo);
     }
     public override bool Equals(object? obj)

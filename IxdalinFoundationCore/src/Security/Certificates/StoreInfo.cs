@@ -73,7 +73,7 @@ namespace Ixdalin.Foundation.Core.Security.Certificates {
 		/// gives 1252698711.
 		/// </summary>
 		public override int GetHashCode() {
-			return EqualityComparer<StoreLocation>.Default.GetHashCode(this.storeLocation) * -1521134295
+			return EqualityComparer<StoreLocation>.Default.GetHashCode(this.storeLocation) * HashCodeBuilder.DefaultMultiplier
 				+ EqualityComparer<StoreName>.Default.GetHashCode(this.storeName);
 		}
 
