@@ -438,8 +438,8 @@ public readonly struct CertificateId: IEquatable<CertificateId>, IComparable, IC
     /// <summary>
     /// No serial and an empty serial collapse to the same null value.
     /// </summary>
-    private static ValueArray<byte>? ValidatedSerialNumber(IEnumerable<byte>? v)
-        => v?.Any() == true ? v.ToValueArray() : null;
+    private static ValueArray<byte>? ValidatedSerialNumber(IEnumerable<byte>? value)
+        => value?.Any() == true ? value.ToValueArray() : null;
 
     private static string? ValidatedThumbprint(string? value)
     {
